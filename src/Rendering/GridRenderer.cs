@@ -859,6 +859,7 @@ namespace ValheimBuildGrid
 
         public static void Destroy()
         {
+            Hide();
             s_boundsCache.Clear();
 
             if (s_visualizerObject != null)
