@@ -39,7 +39,7 @@ namespace ValheimBuildGrid.Host
 
             s_player = new GameObject("Player").AddComponent<Player>();
             s_player.m_eye = camera.transform;
-            s_ghost = Box("wood_floor_2x2", 0, Vector3.zero, new Vector3(2f, 0.2f, 2f));
+            s_ghost = Box("wood_floor_2x2", LayerMask.NameToLayer("ghost"), Vector3.zero, new Vector3(2f, 0.2f, 2f));
             s_ghost.AddComponent<Piece>().m_name = "$piece_woodfloor";
             s_player.SetPlacementGhost(s_ghost);
 

@@ -191,6 +191,7 @@ namespace UnityEngine
             s_layerNames[9] = "character";
             s_layerNames[10] = "piece";
             s_layerNames[11] = "terrain";
+            s_layerNames[13] = "ghost";
             s_layerNames[15] = "static_solid";
             s_layerNames[16] = "piece_nonsolid";
         }
