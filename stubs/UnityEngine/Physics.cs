@@ -119,17 +119,18 @@ namespace UnityEngine
 
     public static class Physics
     {
+        private static readonly RaycastHit[] s_hits = new RaycastHit[64];
+
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
             hitInfo = new RaycastHit();
             bool found = false;
-            RaycastHit[] hits = new RaycastHit[64];
-            int count = RaycastNonAlloc(origin, direction, hits, maxDistance, layerMask);
+            int count = RaycastNonAlloc(origin, direction, s_hits, maxDistance, layerMask);
             for (int i = 0; i < count; i++)
             {
-                if (!found || hits[i].distance < hitInfo.distance)
+                if (!found || s_hits[i].distance < hitInfo.distance)
                 {
-                    hitInfo = hits[i];
+                    hitInfo = s_hits[i];
                     found = true;
                 }
             }

@@ -132,7 +132,8 @@ namespace ValheimBuildGrid.Tests
                 Mesh mesh = TestWorld.GridMesh();
                 Assert.Equal(2, mesh.subMeshCount);
                 Assert.NotEmpty(mesh.GetTriangles(0));
-                Vector3[] overlay = mesh.GetTriangles(1).Select(index => mesh.vertices[index]).ToArray();
+                Vector3[] vertices = mesh.vertices;
+                Vector3[] overlay = mesh.GetTriangles(1).Select(index => vertices[index]).ToArray();
                 Assert.Contains(overlay, vertex => Vector3.Distance(vertex, new Vector3(0f, 0.018f, 0f)) < 0.2f);
                 Assert.Contains(overlay, vertex => Vector3.Distance(vertex, new Vector3(-1f, 0.006f, -1f)) < 0.02f);
                 Assert.Contains(overlay, vertex => Vector3.Distance(vertex, new Vector3(1f, 0.006f, 1f)) < 0.02f);
