@@ -319,8 +319,12 @@ namespace ValheimBuildGrid
                 {
                     Bounds localColliderBounds = c.bounds;
                     Vector3 localCenter = pt.InverseTransformPoint(localColliderBounds.center);
-                    Vector3 rawLocalSize = pt.InverseTransformVector(localColliderBounds.size);
-                    Vector3 localSize = new Vector3(Mathf.Abs(rawLocalSize.x), Mathf.Abs(rawLocalSize.y), Mathf.Abs(rawLocalSize.z));
+                    // Each world axis of the box on its own, so that turned components add up instead of cancelling
+                    Vector3 sizeX = pt.InverseTransformVector(new Vector3(localColliderBounds.size.x, 0f, 0f));
+                    Vector3 sizeY = pt.InverseTransformVector(new Vector3(0f, localColliderBounds.size.y, 0f));
+                    Vector3 sizeZ = pt.InverseTransformVector(new Vector3(0f, 0f, localColliderBounds.size.z));
+                    Vector3 localSize = new Vector3(Mathf.Abs(sizeX.x) + Mathf.Abs(sizeY.x) + Mathf.Abs(sizeZ.x),
+                        Mathf.Abs(sizeX.y) + Mathf.Abs(sizeY.y) + Mathf.Abs(sizeZ.y), Mathf.Abs(sizeX.z) + Mathf.Abs(sizeY.z) + Mathf.Abs(sizeZ.z));
                     Bounds fallbackBounds = new Bounds(localCenter, localSize);
 
                     if (!initialized)

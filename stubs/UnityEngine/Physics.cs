@@ -16,6 +16,18 @@ namespace UnityEngine
             return transform.position;
         }
 
+        /// <summary>The world box that holds a box of this size at center in t's space.</summary>
+        protected static Bounds WorldBounds(Transform t, Vector3 center, Vector3 size)
+        {
+            Bounds result = new Bounds(t.TransformPoint(center), Vector3.zero);
+            for (int corner = 0; corner < 8; corner++)
+            {
+                Vector3 sign = new Vector3((corner & 1) == 0 ? -0.5f : 0.5f, (corner & 2) == 0 ? -0.5f : 0.5f, (corner & 4) == 0 ? -0.5f : 0.5f);
+                result.Encapsulate(t.TransformPoint(center + Vector3.Scale(sign, size)));
+            }
+            return result;
+        }
+
         internal virtual bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
         {
             hit = new RaycastHit();
@@ -28,19 +40,7 @@ namespace UnityEngine
         public Vector3 center = Vector3.zero;
         public Vector3 size = new Vector3(1f, 1f, 1f);
 
-        public override Bounds bounds
-        {
-            get
-            {
-                Bounds result = new Bounds(transform.TransformPoint(center), Vector3.zero);
-                for (int corner = 0; corner < 8; corner++)
-                {
-                    Vector3 sign = new Vector3((corner & 1) == 0 ? -0.5f : 0.5f, (corner & 2) == 0 ? -0.5f : 0.5f, (corner & 4) == 0 ? -0.5f : 0.5f);
-                    result.Encapsulate(transform.TransformPoint(center + Vector3.Scale(sign, size)));
-                }
-                return result;
-            }
-        }
+        public override Bounds bounds { get { return WorldBounds(transform, center, size); } }
 
         /// <summary>The point itself when inside the box, else the nearest point on its surface.</summary>
         public override Vector3 ClosestPoint(Vector3 position)
@@ -103,10 +103,16 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Has no shape here: queries pass through it.</summary>
+    /// <summary>Has no shape here: queries pass through it. Its bounds hold its mesh's bounds.</summary>
     public sealed class MeshCollider : Collider
     {
         public bool convex;
+        public Mesh sharedMesh;
+
+        public override Bounds bounds
+        {
+            get { return sharedMesh != null ? WorldBounds(transform, sharedMesh.bounds.center, sharedMesh.bounds.size) : base.bounds; }
+        }
     }
 
     public struct RaycastHit
@@ -188,6 +194,7 @@ namespace UnityEngine
         static LayerMask()
         {
             s_layerNames[0] = "Default";
+            s_layerNames[4] = "Water";
             s_layerNames[5] = "UI";
             s_layerNames[9] = "character";
             s_layerNames[10] = "piece";

@@ -23,6 +23,7 @@ public class Player : MonoBehaviour
     private List<Transform> m_tempSnapPoints2 = new List<Transform>();
     private List<Piece> m_tempPieces = new List<Piece>();
     private int m_placeRayMask;
+    private int m_placeWaterRayMask;
     private readonly RaycastHit[] m_rayHits = new RaycastHit[32];
     private readonly Collider[] m_nearColliders = new Collider[64];
 
@@ -30,6 +31,7 @@ public class Player : MonoBehaviour
     {
         m_localPlayer = this;
         m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "piece", "piece_nonsolid", "terrain");
+        m_placeWaterRayMask = LayerMask.GetMask("Default", "static_solid", "piece", "piece_nonsolid", "terrain", "Water");
     }
 
     private void OnDestroy()
@@ -107,7 +109,8 @@ public class Player : MonoBehaviour
         SetPlacementGhostValid(true);
     }
 
-    /// <summary>The nearest hit of a ray from the main camera (else the eye) that is not the ghost itself.</summary>
+    /// <summary>The nearest hit of a ray from the main camera (else the eye) that is not the ghost itself; water
+    /// surfaces stop the ray only when water is set.</summary>
     private bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, bool water)
     {
         Transform view = Camera.main != null ? Camera.main.transform : m_eye;
@@ -117,7 +120,7 @@ public class Player : MonoBehaviour
         heightmap = null;
         waterSurface = null;
 
-        int count = Physics.RaycastNonAlloc(view.position, view.forward, m_rayHits, 50f, m_placeRayMask);
+        int count = Physics.RaycastNonAlloc(view.position, view.forward, m_rayHits, 50f, water ? m_placeWaterRayMask : m_placeRayMask);
         float nearest = float.PositiveInfinity;
         for (int i = 0; i < count; i++)
         {

@@ -56,6 +56,10 @@ namespace ValheimBuildGrid.Tests
 
                 world.Frame(new Vector3(1.6f, 5f, 0.3f), KeyCode.G);
                 TestWorld.AssertNear(new Vector3(1.6f, 0f, 0.3f), world.Ghost.transform.position);
+
+                world.Box("Lake", "Water", new Vector3(-10f, 0.5f, 0f), new Vector3(10f, 1f, 10f));
+                world.Frame(new Vector3(-10.3f, 5f, -4.6f), Quaternion.Euler(45f, 0f, 0f), KeyCode.G);
+                TestWorld.AssertNear(new Vector3(-10f, 0.1f, 0f), world.Ghost.transform.position);
             }
         }
 
@@ -151,6 +155,19 @@ namespace ValheimBuildGrid.Tests
                 world.Frame(s_overOrigin);
                 Assert.Null(TestWorld.GridMesh());
                 TestWorld.AssertNear(new Vector3(0f, 0.1f, 0f), world.Ghost.transform.position);
+
+                BuildGridPlugin.ShowVisualGrid.Value = true;
+                GameObject stoneGhost = world.Track(new GameObject("stone_floor_2x2"));
+                stoneGhost.layer = LayerMask.NameToLayer("ghost");
+                stoneGhost.AddComponent<Piece>();
+                stoneGhost.AddComponent<MeshCollider>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(2f, 0.2f, 2f)) };
+                world.Player.m_placeRotation = 2;
+                world.Player.SetPlacementGhost(stoneGhost);
+                world.Frame(s_overOrigin);
+                mesh = TestWorld.GridMesh();
+                vertices = mesh.vertices;
+                float[] footprintX = mesh.GetTriangles(1).Select(index => stoneGhost.transform.InverseTransformPoint(vertices[index]).x).ToArray();
+                Assert.True(footprintX.Min() <= -1f && footprintX.Max() >= 1f, "footprint x from " + footprintX.Min() + " to " + footprintX.Max());
             }
         }
 

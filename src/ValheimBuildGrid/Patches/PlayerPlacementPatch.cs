@@ -93,7 +93,7 @@ namespace ValheimBuildGrid
                     }
                 }
 
-                bool onlyWater = ghostPiece.m_waterPiece || !ghostPiece.m_noInWater;
+                bool onlyWater = ghostPiece.m_waterPiece || ghostPiece.m_noInWater;
                 Vector3 rayOriginPt = Vector3.zero;
                 Vector3 rayForwardDir = Vector3.zero;
                 Piece hitPiece = null;
