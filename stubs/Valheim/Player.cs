@@ -31,7 +31,7 @@ public class Player : MonoBehaviour
     {
         m_localPlayer = this;
         m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "piece", "piece_nonsolid", "terrain");
-        m_placeWaterRayMask = LayerMask.GetMask("Default", "static_solid", "piece", "piece_nonsolid", "terrain", "Water");
+        m_placeWaterRayMask = m_placeRayMask | LayerMask.GetMask("Water");
     }
 
     private void OnDestroy()
