@@ -93,35 +93,34 @@ namespace ValheimBuildGrid
                     }
                 }
 
-                bool onlyWater = ghostPiece.m_waterPiece || ghostPiece.m_noInWater;
-                Vector3 rayOriginPt = Vector3.zero;
-                Vector3 rayForwardDir = Vector3.zero;
+                bool rayHitsWater = ghostPiece.m_waterPiece || ghostPiece.m_noInWater;
+                Vector3 hitPoint = Vector3.zero;
+                Vector3 hitNormal = Vector3.zero;
                 Piece hitPiece = null;
                 Heightmap hitHeightmap = null;
                 Collider hitCollider = null;
 
-                object[] rayTestArgs = s_rayArgs;
-                rayTestArgs[0] = rayOriginPt;
-                rayTestArgs[1] = rayForwardDir;
-                rayTestArgs[2] = hitPiece;
-                rayTestArgs[3] = hitHeightmap;
-                rayTestArgs[4] = hitCollider;
-                rayTestArgs[5] = onlyWater;
+                s_rayArgs[0] = hitPoint;
+                s_rayArgs[1] = hitNormal;
+                s_rayArgs[2] = hitPiece;
+                s_rayArgs[3] = hitHeightmap;
+                s_rayArgs[4] = hitCollider;
+                s_rayArgs[5] = rayHitsWater;
 
-                bool success = (bool)s_pieceRayTestMethod.Invoke(__instance, rayTestArgs);
+                bool success = (bool)s_pieceRayTestMethod.Invoke(__instance, s_rayArgs);
                 if (!success)
                 {
                     GridRenderer.Hide();
                     return;
                 }
 
-                rayOriginPt = (Vector3)rayTestArgs[0];
-                rayForwardDir = (Vector3)rayTestArgs[1];
-                hitPiece = (Piece)rayTestArgs[2];
-                hitHeightmap = (Heightmap)rayTestArgs[3];
-                hitCollider = (Collider)rayTestArgs[4];
+                hitPoint = (Vector3)s_rayArgs[0];
+                hitNormal = (Vector3)s_rayArgs[1];
+                hitPiece = (Piece)s_rayArgs[2];
+                hitHeightmap = (Heightmap)s_rayArgs[3];
+                hitCollider = (Collider)s_rayArgs[4];
 
-                RugPlacementModule.TryPassThroughRugToFloor(__instance, ghost, ref rayOriginPt, ref rayForwardDir, ref hitPiece, ref hitCollider);
+                RugPlacementModule.TryPassThroughRugToFloor(__instance, ghost, ref hitPoint, ref hitNormal, ref hitPiece, ref hitCollider);
 
                 float activeGridSize = BuildGridPlugin.CurrentGridSize;
                 Vector3 worldTarget;
@@ -132,21 +131,21 @@ namespace ValheimBuildGrid
                     Bounds localBounds = GridRenderer.GetPieceLocalBounds(hitPiece);
                     bool isSnapToCenter = BuildGridPlugin.IsSnapToCenter;
 
-                    bool alignedToSlope = SlopeAlignmentModule.TryAlignSlope(hitPiece, rayOriginPt, rayForwardDir, localBounds, activeGridSize, isSnapToCenter, out worldTarget, out targetNormal);
+                    bool alignedToSlope = SlopeAlignmentModule.TryAlignSlope(hitPiece, hitPoint, hitNormal, localBounds, activeGridSize, isSnapToCenter, out worldTarget, out targetNormal);
                     if (!alignedToSlope)
                     {
                         Transform hitTransform = hitPiece.transform;
-                        Vector3 localHitPt = hitTransform.InverseTransformPoint(rayOriginPt);
-                        Vector3 localNormal = hitTransform.InverseTransformDirection(rayForwardDir);
+                        Vector3 localHitPt = hitTransform.InverseTransformPoint(hitPoint);
+                        Vector3 localNormal = hitTransform.InverseTransformDirection(hitNormal);
 
-                        bool isCasing = localBounds.size.y > 1.2f && (localBounds.size.z < 0.8f || localBounds.size.x < 0.8f);
-                        bool bottomFace = isCasing && localHitPt.y < localBounds.max.y - 0.15f;
+                        bool isVerticalColumn = localBounds.size.y > 1.2f && (localBounds.size.z < 0.8f || localBounds.size.x < 0.8f);
+                        bool isBelowTop = isVerticalColumn && localHitPt.y < localBounds.max.y - 0.15f;
 
                         float absX = Mathf.Abs(localNormal.x);
                         float absY = Mathf.Abs(localNormal.y);
                         float absZ = Mathf.Abs(localNormal.z);
 
-                        if (bottomFace)
+                        if (isBelowTop)
                         {
                             absY = 0f;
                         }
@@ -202,9 +201,9 @@ namespace ValheimBuildGrid
                     SlopeAlignmentModule.Reset();
 
                     bool isSnapToCenter = BuildGridPlugin.IsSnapToCenter;
-                    float sx = SnapCoordinate(rayOriginPt.x, activeGridSize, isSnapToCenter);
-                    float sz = SnapCoordinate(rayOriginPt.z, activeGridSize, isSnapToCenter);
-                    float sy = rayOriginPt.y;
+                    float sx = SnapCoordinate(hitPoint.x, activeGridSize, isSnapToCenter);
+                    float sz = SnapCoordinate(hitPoint.z, activeGridSize, isSnapToCenter);
+                    float sy = hitPoint.y;
 
                     if (ZoneSystem.instance != null)
                     {
@@ -226,7 +225,7 @@ namespace ValheimBuildGrid
 
                 worldTarget = GuideRailModule.ApplyAxisLock(worldTarget, ref targetNormal, hitPiece, activeGridSize);
 
-                Vector3 verificationOffset = Vector3.zero;
+                Vector3 ghostOffset = Vector3.zero;
                 bool hasManualOffset = false;
 
                 if (s_getManualSnapPoint != null && s_getTempSnapPoints1 != null)
@@ -238,7 +237,7 @@ namespace ValheimBuildGrid
                         Transform snapPt = tempPts[manualIdx];
                         if (snapPt != null)
                         {
-                            verificationOffset = ghost.transform.rotation * -snapPt.localPosition;
+                            ghostOffset = ghost.transform.rotation * -snapPt.localPosition;
                             hasManualOffset = true;
                         }
                     }
@@ -246,10 +245,10 @@ namespace ValheimBuildGrid
 
                 if (!hasManualOffset)
                 {
-                    verificationOffset = CalculateSurfaceAlignmentOffset(ghost, worldTarget, targetNormal, ghost.transform.rotation);
+                    ghostOffset = CalculateSurfaceAlignmentOffset(ghost, worldTarget, targetNormal, ghost.transform.rotation);
                 }
 
-                ghost.transform.position = worldTarget + verificationOffset;
+                ghost.transform.position = worldTarget + ghostOffset;
 
                 if (Location.IsInsideNoBuildLocation(ghost.transform.position))
                 {
@@ -259,8 +258,8 @@ namespace ValheimBuildGrid
                 {
                     PrivateArea pArea = ghostPiece.GetComponent<PrivateArea>();
                     float pRadius = pArea != null ? pArea.m_radius : 0f;
-                    bool pIsPortal = pArea != null;
-                    if (!PrivateArea.CheckAccess(ghost.transform.position, pRadius, flashGuardStone, pIsPortal))
+                    bool isWard = pArea != null;
+                    if (!PrivateArea.CheckAccess(ghost.transform.position, pRadius, flashGuardStone, isWard))
                     {
                         SetPlacementGhostValid(__instance, false);
                     }
@@ -272,7 +271,7 @@ namespace ValheimBuildGrid
 
                 if (BuildGridPlugin.ShowVisualGrid.Value)
                 {
-                    GridRenderer.UpdateGrid(hitPiece, hitCollider, rayOriginPt, rayForwardDir, worldTarget, activeGridSize, ghost);
+                    GridRenderer.UpdateGrid(hitPiece, hitCollider, hitPoint, hitNormal, worldTarget, activeGridSize, ghost);
                 }
                 else
                 {
