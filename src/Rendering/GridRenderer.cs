@@ -83,31 +83,30 @@ namespace ValheimBuildGrid
             s_texPeriod = period;
             s_texLineWidth = majorWidth;
 
-            int texSize = GridTextureSize;
-            float pixelWorldSize = period / texSize;
+            float pixelWorldSize = period / GridTextureSize;
             bool hasDualLevel = period > gridSize + 0.001f;
 
             // Enforce a minimum pixel width so lines stay visible at small grid sizes.
             float majorHalfWidth = Mathf.Max(Mathf.Min(majorWidth, gridSize * 0.20f), pixelWorldSize * 1.5f) * 0.5f;
-            float majorEdge = majorHalfWidth * 2.6f;
+            float dotRadius = majorHalfWidth * 2.6f;
             float fadeDist = majorHalfWidth * 5.0f;
 
-            if (s_gridPixels == null || s_gridPixels.Length != texSize * texSize)
+            if (s_gridPixels == null || s_gridPixels.Length != GridTextureSize * GridTextureSize)
             {
-                s_gridPixels = new Color32[texSize * texSize];
+                s_gridPixels = new Color32[GridTextureSize * GridTextureSize];
             }
 
-            for (int py = 0; py < texSize; py++)
+            for (int py = 0; py < GridTextureSize; py++)
             {
                 float y = (py + 0.5f) * pixelWorldSize;
                 float distToPeriodicLineY = Mathf.Min(y, period - y);
-                float distToMajorY = DistanceToMultiple(y, gridSize);
+                float distToMinorY = DistanceToMultiple(y, gridSize);
 
-                for (int px = 0; px < texSize; px++)
+                for (int px = 0; px < GridTextureSize; px++)
                 {
                     float x = (px + 0.5f) * pixelWorldSize;
                     float distToPeriodicLineX = Mathf.Min(x, period - x);
-                    float distToMajorX = DistanceToMultiple(x, gridSize);
+                    float distToMinorX = DistanceToMultiple(x, gridSize);
 
                     float dist = Mathf.Min(distToPeriodicLineX, distToPeriodicLineY);
 
@@ -117,17 +116,16 @@ namespace ValheimBuildGrid
 
                     if (hasDualLevel)
                     {
-                        float minDistMinor = Mathf.Min(distToMajorX, distToMajorY);
+                        float minDistMinor = Mathf.Min(distToMinorX, distToMinorY);
                         float minorHalfWidth = Mathf.Max(Mathf.Min(majorWidth * 0.6f, gridSize * 0.12f), pixelWorldSize * 1.2f) * 0.5f;
                         alpha = Mathf.Max(alpha, LineCoverage(minDistMinor, minorHalfWidth, pixelWorldSize) * 0.45f);
                     }
 
                     // Intersection node addition: circular core dot exactly at the periodicity vertex line intersections.
                     float distToNode = Mathf.Sqrt(distToPeriodicLineX * distToPeriodicLineX + distToPeriodicLineY * distToPeriodicLineY);
-                    float dotRadius = majorEdge;
                     alpha = Mathf.Max(alpha, LineCoverage(distToNode, dotRadius, pixelWorldSize));
 
-                    s_gridPixels[py * texSize + px] = new Color32(255, 255, 255, (byte)(Mathf.Clamp01(alpha) * 255.0f + 0.5f));
+                    s_gridPixels[py * GridTextureSize + px] = new Color32(255, 255, 255, (byte)(Mathf.Clamp01(alpha) * 255.0f + 0.5f));
                 }
             }
 
@@ -303,26 +301,26 @@ namespace ValheimBuildGrid
                     Vector3 rawSize = box.size;
                     Vector3 scl = box.transform.lossyScale;
                     Vector3 localSize = new Vector3(Mathf.Abs(rawSize.x * scl.x), Mathf.Abs(rawSize.y * scl.y), Mathf.Abs(rawSize.z * scl.z));
-                    Bounds horizontalBounds = new Bounds(localCenter, localSize);
+                    Bounds boxBounds = new Bounds(localCenter, localSize);
 
                     if (!initialized)
                     {
-                        totalLocalBounds = horizontalBounds;
+                        totalLocalBounds = boxBounds;
                         initialized = true;
                     }
                     else
                     {
-                        totalLocalBounds.Encapsulate(horizontalBounds);
+                        totalLocalBounds.Encapsulate(boxBounds);
                     }
                 }
                 else
                 {
-                    Bounds localColliderBounds = c.bounds;
-                    Vector3 localCenter = pt.InverseTransformPoint(localColliderBounds.center);
+                    Bounds worldColliderBounds = c.bounds;
+                    Vector3 localCenter = pt.InverseTransformPoint(worldColliderBounds.center);
                     // Each world axis of the box on its own, so that turned components add up instead of cancelling
-                    Vector3 sizeX = pt.InverseTransformVector(new Vector3(localColliderBounds.size.x, 0f, 0f));
-                    Vector3 sizeY = pt.InverseTransformVector(new Vector3(0f, localColliderBounds.size.y, 0f));
-                    Vector3 sizeZ = pt.InverseTransformVector(new Vector3(0f, 0f, localColliderBounds.size.z));
+                    Vector3 sizeX = pt.InverseTransformVector(new Vector3(worldColliderBounds.size.x, 0f, 0f));
+                    Vector3 sizeY = pt.InverseTransformVector(new Vector3(0f, worldColliderBounds.size.y, 0f));
+                    Vector3 sizeZ = pt.InverseTransformVector(new Vector3(0f, 0f, worldColliderBounds.size.z));
                     Vector3 localSize = new Vector3(Mathf.Abs(sizeX.x) + Mathf.Abs(sizeY.x) + Mathf.Abs(sizeZ.x),
                         Mathf.Abs(sizeX.y) + Mathf.Abs(sizeY.y) + Mathf.Abs(sizeZ.y), Mathf.Abs(sizeX.z) + Mathf.Abs(sizeY.z) + Mathf.Abs(sizeZ.z));
                     Bounds fallbackBounds = new Bounds(localCenter, localSize);
@@ -428,7 +426,7 @@ namespace ValheimBuildGrid
                     normal = -normal;
             }
 
-            float offset = 0.015f;
+            float faceOffset = 0.015f;
             float majorPeriod = GetMajorPeriod(gridSize);
 
             float cu = Mathf.Round(slope.LocalHitU / 2.0f) * 2.0f;
@@ -441,14 +439,14 @@ namespace ValheimBuildGrid
             float stepV = (maxV - minV) / segments;
 
             int startIdx = s_vertices.Count;
-            Vector3 localAnchor = slope.PieceTransform.TransformPoint(slope.LocalAnchor);
+            Vector3 worldAnchor = slope.PieceTransform.TransformPoint(slope.LocalAnchor);
             for (int v = 0; v <= segments; v++)
             {
                 float vv = minV + (v * stepV);
                 for (int u = 0; u <= segments; u++)
                 {
                     float uu = minU + (u * stepU);
-                    Vector3 p = localAnchor + (slope.WorldU * uu) + (slope.WorldV * vv) + (normal * offset);
+                    Vector3 p = worldAnchor + (slope.WorldU * uu) + (slope.WorldV * vv) + (normal * faceOffset);
                     s_vertices.Add(p);
                     s_uvs.Add(new Vector2(uu / majorPeriod, vv / majorPeriod));
                     float dist = Mathf.Sqrt((uu - slope.LocalHitU) * (uu - slope.LocalHitU) + (vv - slope.LocalHitV) * (vv - slope.LocalHitV));
@@ -475,7 +473,7 @@ namespace ValheimBuildGrid
             }
 
             float indicatorSize = Mathf.Clamp(gridSize * 0.35f, 0.06f, 0.14f);
-            Vector3 markerPos = snappedWorldPoint + (normal * (offset + 0.003f));
+            Vector3 markerPos = snappedWorldPoint + (normal * (faceOffset + 0.003f));
             AddSnapMarker(markerPos, slope.WorldU, slope.WorldV, indicatorSize, activeNodeColor, cellCenter: BuildGridPlugin.IsSnapToCenter);
 
             return normal;
@@ -493,25 +491,25 @@ namespace ValheimBuildGrid
             // unless the hit is close to their top.
             bool isVerticalColumn = localBounds.size.y > 1.2f && (localBounds.size.z < 0.8f || localBounds.size.x < 0.8f);
 
-            bool isNearTop = isVerticalColumn && (localHit.y < localBounds.max.y - 0.15f);
+            bool isBelowTop = isVerticalColumn && (localHit.y < localBounds.max.y - 0.15f);
 
             float absX = Mathf.Abs(localNormal.x);
             float absY = Mathf.Abs(localNormal.y);
             float absZ = Mathf.Abs(localNormal.z);
 
-            if (isNearTop)
+            if (isBelowTop)
                 absY = 0.0f;
 
             Vector3 localU, localV;
-            float maxU, maxV, fixedLocal;
+            float hitU, hitV, fixedLocal;
             Vector3 localOffsetAxis;
 
             if (absY >= absX && absY >= absZ)
             {
                 localU = Vector3.right;
                 localV = Vector3.forward;
-                maxU = localHit.x;
-                maxV = localHit.z;
+                hitU = localHit.x;
+                hitV = localHit.z;
                 float sgnY = localNormal.y >= 0.0f ? 1.0f : -1.0f;
                 fixedLocal = (sgnY > 0.0f) ? localBounds.max.y : localBounds.min.y;
                 localOffsetAxis = Vector3.up * sgnY;
@@ -520,8 +518,8 @@ namespace ValheimBuildGrid
             {
                 localU = Vector3.right;
                 localV = Vector3.up;
-                maxU = localHit.x;
-                maxV = localHit.y;
+                hitU = localHit.x;
+                hitV = localHit.y;
                 float sgnZ = Mathf.Abs(localNormal.z) > 0.1f ? Mathf.Sign(localNormal.z) : (localHit.z >= localBounds.center.z ? 1.0f : -1.0f);
                 fixedLocal = (sgnZ > 0.0f) ? localBounds.max.z : localBounds.min.z;
                 localOffsetAxis = Vector3.forward * sgnZ;
@@ -530,15 +528,14 @@ namespace ValheimBuildGrid
             {
                 localU = Vector3.forward;
                 localV = Vector3.up;
-                maxU = localHit.z;
-                maxV = localHit.y;
+                hitU = localHit.z;
+                hitV = localHit.y;
                 float sgnX = Mathf.Abs(localNormal.x) > 0.1f ? Mathf.Sign(localNormal.x) : (localHit.x >= localBounds.center.x ? 1.0f : -1.0f);
                 fixedLocal = (sgnX > 0.0f) ? localBounds.max.x : localBounds.min.x;
                 localOffsetAxis = Vector3.right * sgnX;
             }
 
-            Vector3 worldNormal = pt.TransformDirection(localOffsetAxis);
-            worldNormal = worldNormal.normalized;
+            Vector3 worldNormal = pt.TransformDirection(localOffsetAxis).normalized;
 
             // Ensure normal points toward camera
             if (Camera.main != null)
@@ -553,46 +550,46 @@ namespace ValheimBuildGrid
             float faceOffset = 0.015f;
             float majorPeriod = GetMajorPeriod(gridSize);
 
-            float snappedMaxU = Mathf.Round(maxU / 2.0f) * 2.0f;
-            float snappedMaxV = Mathf.Round(maxV / 2.0f) * 2.0f;
+            float snappedU = Mathf.Round(hitU / 2.0f) * 2.0f;
+            float snappedV = Mathf.Round(hitV / 2.0f) * 2.0f;
 
-            float minU = snappedMaxU - radiusMeters;
-            float maxUPlane = snappedMaxU + radiusMeters;
-            float minV = snappedMaxV - radiusMeters;
-            float maxVPlane = snappedMaxV + radiusMeters;
+            float minU = snappedU - radiusMeters;
+            float maxU = snappedU + radiusMeters;
+            float minV = snappedV - radiusMeters;
+            float maxV = snappedV + radiusMeters;
 
             int segments = 12;
-            float stepU = (maxUPlane - minU) / segments;
-            float stepV = (maxVPlane - minV) / segments;
+            float stepU = (maxU - minU) / segments;
+            float stepV = (maxV - minV) / segments;
 
             int startIdx = s_vertices.Count;
 
             for (int v = 0; v <= segments; v++)
             {
-                float localMaxV = minV + (v * stepV);
+                float planeV = minV + (v * stepV);
                 for (int u = 0; u <= segments; u++)
                 {
-                    float localMaxU = minU + (u * stepU);
+                    float planeU = minU + (u * stepU);
 
                     Vector3 localPoint;
                     if (absY >= absX && absY >= absZ)
                     {
-                        localPoint = new Vector3(localMaxU, fixedLocal, localMaxV);
+                        localPoint = new Vector3(planeU, fixedLocal, planeV);
                     }
                     else if (absZ >= absX && absZ >= absY)
                     {
-                        localPoint = new Vector3(localMaxU, localMaxV, fixedLocal);
+                        localPoint = new Vector3(planeU, planeV, fixedLocal);
                     }
                     else
                     {
-                        localPoint = new Vector3(fixedLocal, localMaxV, localMaxU);
+                        localPoint = new Vector3(fixedLocal, planeV, planeU);
                     }
 
                     Vector3 worldPoint = pt.TransformPoint(localPoint) + (worldNormal * faceOffset);
                     s_vertices.Add(worldPoint);
-                    s_uvs.Add(new Vector2(localMaxU / majorPeriod, localMaxV / majorPeriod));
+                    s_uvs.Add(new Vector2(planeU / majorPeriod, planeV / majorPeriod));
 
-                    float dist = Mathf.Sqrt((localMaxU - maxU) * (localMaxU - maxU) + (localMaxV - maxV) * (localMaxV - maxV));
+                    float dist = Mathf.Sqrt((planeU - hitU) * (planeU - hitU) + (planeV - hitV) * (planeV - hitV));
                     float envelope = Mathf.Clamp01(1.0f - dist / radiusMeters);
                     envelope *= envelope;
 
@@ -618,8 +615,7 @@ namespace ValheimBuildGrid
                 }
             }
 
-            Vector3 centerU = pt.TransformDirection(localU);
-            Vector3 uDir = centerU.normalized;
+            Vector3 uDir = pt.TransformDirection(localU).normalized;
             Vector3 vDir = pt.TransformDirection(localV).normalized;
 
             float indicatorSize = Mathf.Clamp(gridSize * 0.35f, 0.06f, 0.14f);
