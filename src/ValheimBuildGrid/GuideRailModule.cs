@@ -95,10 +95,8 @@ namespace ValheimBuildGrid
                     if (hitPiece != null)
                     {
                         // Piece horizontal axes projected on the plane
-                        Vector3 pieceZ = Vector3.ProjectOnPlane(hitPiece.transform.forward, normal);
-                        Vector3 dirZ = pieceZ.normalized;
-                        Vector3 pieceX = Vector3.ProjectOnPlane(hitPiece.transform.right, normal);
-                        Vector3 dirX = pieceX.normalized;
+                        Vector3 dirZ = Vector3.ProjectOnPlane(hitPiece.transform.forward, normal).normalized;
+                        Vector3 dirX = Vector3.ProjectOnPlane(hitPiece.transform.right, normal).normalized;
 
                         if (dirZ.sqrMagnitude > 0.1f && dirX.sqrMagnitude > 0.1f)
                         {
@@ -115,14 +113,12 @@ namespace ValheimBuildGrid
                     {
                         // Ground without piece: align to camera-facing direction projected to horizontal plane
                         Vector3 camForward = Camera.main != null ? Camera.main.transform.forward : Vector3.forward;
-                        Vector3 projectedZ = Vector3.ProjectOnPlane(camForward, Vector3.up);
-                        Vector3 dirZ = projectedZ.normalized;
+                        Vector3 dirZ = Vector3.ProjectOnPlane(camForward, Vector3.up).normalized;
 
                         if (dirZ.sqrMagnitude > 0.1f)
                         {
                             AnchorDirZ = dirZ;
-                            Vector3 dirX = Vector3.Cross(Vector3.up, dirZ);
-                            AnchorDirX = dirX.normalized;
+                            AnchorDirX = Vector3.Cross(Vector3.up, dirZ).normalized;
                         }
                         else
                         {
@@ -137,16 +133,14 @@ namespace ValheimBuildGrid
                     AnchorDirZ = Vector3.up;
                     if (hitPiece != null)
                     {
-                        Vector3 pieceX = Vector3.ProjectOnPlane(hitPiece.transform.right, normal);
-                        Vector3 dirX = pieceX.normalized;
+                        Vector3 dirX = Vector3.ProjectOnPlane(hitPiece.transform.right, normal).normalized;
                         if (dirX.sqrMagnitude > 0.1f)
                         {
                             AnchorDirX = dirX;
                         }
                         else
                         {
-                            Vector3 fallbackX = Vector3.Cross(normal, Vector3.up);
-                            AnchorDirX = fallbackX.normalized;
+                            AnchorDirX = Vector3.Cross(normal, Vector3.up).normalized;
                         }
                     }
                     else
@@ -239,9 +233,8 @@ namespace ValheimBuildGrid
             float lineWidth = 0.024f;
             float halfLength = 25f;
 
-            Vector3 n = AnchorNormal;
-            float normalOffsetVal = 0.020f;
-            Vector3 anchorCenter = AnchorPoint + n * (normalOffsetVal + 0.002f);
+            float normalOffset = 0.020f;
+            Vector3 anchorCenter = AnchorPoint + AnchorNormal * (normalOffset + 0.002f);
 
             // Render marker at anchor
             GridRenderer.AddSnapIndicator(anchorCenter, AnchorDirX, AnchorDirZ, 0.22f, railColor);
@@ -249,18 +242,18 @@ namespace ValheimBuildGrid
             // Render axis lock lines
             if (CurrentAxis == LockedAxis.AxisX)
             {
-                RenderAxisLine(AnchorPoint, AnchorDirX, n, halfLength, lineWidth, normalOffsetVal, railColor);
+                RenderAxisLine(AnchorPoint, AnchorDirX, AnchorNormal, halfLength, lineWidth, normalOffset, railColor);
             }
             else if (CurrentAxis == LockedAxis.AxisZ)
             {
-                RenderAxisLine(AnchorPoint, AnchorDirZ, n, halfLength, lineWidth, normalOffsetVal, railColor);
+                RenderAxisLine(AnchorPoint, AnchorDirZ, AnchorNormal, halfLength, lineWidth, normalOffset, railColor);
             }
             else
             {
                 // Render two fading orthogonal lines radiating from anchor to hint linear lock potential
                 Color dimColor = new Color(railColor.r, railColor.g, railColor.b, railColor.a * 0.45f);
-                RenderAxisLine(AnchorPoint, AnchorDirX, n, 6f, lineWidth * 0.7f, normalOffsetVal, dimColor);
-                RenderAxisLine(AnchorPoint, AnchorDirZ, n, 6f, lineWidth * 0.7f, normalOffsetVal, dimColor);
+                RenderAxisLine(AnchorPoint, AnchorDirX, AnchorNormal, 6f, lineWidth * 0.7f, normalOffset, dimColor);
+                RenderAxisLine(AnchorPoint, AnchorDirZ, AnchorNormal, 6f, lineWidth * 0.7f, normalOffset, dimColor);
             }
         }
 
