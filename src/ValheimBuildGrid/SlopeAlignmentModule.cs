@@ -59,38 +59,37 @@ namespace ValheimBuildGrid
 
             // Lateral Axis (u): horizontal, perpendicular to the downhill direction
             Vector3 horizNormal = new Vector3(localNormal.x, 0f, localNormal.z).normalized;
-            Vector3 localZ = Vector3.Cross(Vector3.up, horizNormal).normalized;
+            Vector3 localU = Vector3.Cross(Vector3.up, horizNormal).normalized;
 
             // Along-Slope Axis (v): lies in the surface, oriented uphill
-            Vector3 localY = localNormal;
-            Vector3 localX = Vector3.Cross(localY, localZ).normalized;
-            if (localX.y < 0f)
+            Vector3 localV = Vector3.Cross(localNormal, localU).normalized;
+            if (localV.y < 0f)
             {
-                localX = -localX;
+                localV = -localV;
             }
 
             // Local anchor origin is the bounds center
             Vector3 localAnchor = bounds.center;
             Vector3 offset = localHit - localAnchor;
 
-            float hitU = Vector3.Dot(offset, localZ);
-            float hitV = Vector3.Dot(offset, localX);
-            float hitW = Vector3.Dot(offset, localY);
+            float hitU = Vector3.Dot(offset, localU);
+            float hitV = Vector3.Dot(offset, localV);
+            float hitW = Vector3.Dot(offset, localNormal);
 
             // Snap independently along oblique coordinate axes
             float snappedU = PlayerPlacementPatch.SnapCoordinate(hitU, gridSize, snapToCenter);
             float snappedV = PlayerPlacementPatch.SnapCoordinate(hitV, gridSize, snapToCenter);
 
-            Vector3 localSnappedPoint = localAnchor + localZ * snappedU + localX * snappedV + localY * hitW;
+            Vector3 localSnappedPoint = localAnchor + localU * snappedU + localV * snappedV + localNormal * hitW;
 
             snappedWorldPoint = pieceTransform.TransformPoint(localSnappedPoint);
-            worldNormal = pieceTransform.TransformDirection(localY).normalized;
+            worldNormal = pieceTransform.TransformDirection(localNormal).normalized;
 
             // Save state for visual overlay
             LastSlope.IsSlope = true;
             LastSlope.WorldNormal = worldNormal;
-            LastSlope.WorldU = pieceTransform.TransformDirection(localZ).normalized;
-            LastSlope.WorldV = pieceTransform.TransformDirection(localX).normalized;
+            LastSlope.WorldU = pieceTransform.TransformDirection(localU).normalized;
+            LastSlope.WorldV = pieceTransform.TransformDirection(localV).normalized;
             LastSlope.LocalHitU = hitU;
             LastSlope.LocalHitV = hitV;
             LastSlope.LocalAnchor = localAnchor;
