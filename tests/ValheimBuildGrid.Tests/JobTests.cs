@@ -190,6 +190,13 @@ namespace ValheimBuildGrid.Tests
                 world.Frame(s_overOrigin);
                 Assert.Contains("[G] Сетка: ВКЛ", bar.GetComponent<TextMeshProUGUI>().text);
 
+                GuideRailModule.EnableGuideRail.Value = false;
+                world.Frame(s_overOrigin);
+                Assert.DoesNotContain("Направляющая", bar.GetComponent<TextMeshProUGUI>().text);
+                BuildGridPlugin.ToggleGridKey.Value = KeyCode.L;
+                world.Frame(s_overOrigin);
+                Assert.StartsWith("[L] Сетка", bar.GetComponent<TextMeshProUGUI>().text);
+
                 BuildGridPlugin.ShowKeyHints.Value = false;
                 world.Frame(s_overOrigin);
                 Assert.False(bar.activeSelf);

@@ -21,6 +21,14 @@ namespace ValheimBuildGrid
         private static bool s_lastRailActive = false;
         private static bool s_lastRugActive = false;
         private static bool s_lastIsRussian = false;
+        private static bool s_lastRailEnabled = false;
+        private static bool s_lastRugEnabled = false;
+        private static KeyCode s_lastGridKey = KeyCode.None;
+        private static KeyCode s_lastSizeKey = KeyCode.None;
+        private static KeyCode s_lastRotationKey = KeyCode.None;
+        private static KeyCode s_lastSnapKey = KeyCode.None;
+        private static KeyCode s_lastRailKey = KeyCode.None;
+        private static KeyCode s_lastRugKey = KeyCode.None;
         private static bool s_hasCachedText = false;
 
         private static void InitReflection()
@@ -81,6 +89,8 @@ namespace ValheimBuildGrid
             float gridSize = BuildGridPlugin.CurrentGridSize;
             float rotationDegrees = BuildGridPlugin.CurrentRotationDegrees;
             bool snapToCenter = BuildGridPlugin.IsSnapToCenter;
+            bool railEnabled = GuideRailModule.EnableGuideRail != null && GuideRailModule.EnableGuideRail.Value;
+            bool rugEnabled = RugPlacementModule.EnableRugMode != null && RugPlacementModule.EnableRugMode.Value;
 
             bool changed = !s_hasCachedText
                 || gridActive != s_lastGridActive
@@ -89,12 +99,20 @@ namespace ValheimBuildGrid
                 || snapToCenter != s_lastSnapToCenter
                 || railActive != s_lastRailActive
                 || rugActive != s_lastRugActive
-                || isRussian != s_lastIsRussian;
+                || isRussian != s_lastIsRussian
+                || railEnabled != s_lastRailEnabled
+                || rugEnabled != s_lastRugEnabled
+                || BuildGridPlugin.ToggleGridKey.Value != s_lastGridKey
+                || BuildGridPlugin.CycleGridSizeKey.Value != s_lastSizeKey
+                || BuildGridPlugin.CycleRotationKey.Value != s_lastRotationKey
+                || BuildGridPlugin.ToggleSnapTargetKey.Value != s_lastSnapKey
+                || (railEnabled && GuideRailModule.ToggleGuideRailKey.Value != s_lastRailKey)
+                || (rugEnabled && RugPlacementModule.ToggleRugModeKey.Value != s_lastRugKey);
 
             if (changed)
             {
-                string railKey = GuideRailModule.EnableGuideRail != null && GuideRailModule.EnableGuideRail.Value ? BuildGridLocalization.KeyName(GuideRailModule.ToggleGuideRailKey.Value) : null;
-                string rugKey = RugPlacementModule.EnableRugMode != null && RugPlacementModule.EnableRugMode.Value ? BuildGridLocalization.KeyName(RugPlacementModule.ToggleRugModeKey.Value) : null;
+                string railKey = railEnabled ? BuildGridLocalization.KeyName(GuideRailModule.ToggleGuideRailKey.Value) : null;
+                string rugKey = rugEnabled ? BuildGridLocalization.KeyName(RugPlacementModule.ToggleRugModeKey.Value) : null;
 
                 s_hintText.text = BuildGridLocalization.CompactKeyHint(
                     BuildGridLocalization.KeyName(BuildGridPlugin.ToggleGridKey.Value),
@@ -110,6 +128,14 @@ namespace ValheimBuildGrid
                 s_lastRailActive = railActive;
                 s_lastRugActive = rugActive;
                 s_lastIsRussian = isRussian;
+                s_lastRailEnabled = railEnabled;
+                s_lastRugEnabled = rugEnabled;
+                s_lastGridKey = BuildGridPlugin.ToggleGridKey.Value;
+                s_lastSizeKey = BuildGridPlugin.CycleGridSizeKey.Value;
+                s_lastRotationKey = BuildGridPlugin.CycleRotationKey.Value;
+                s_lastSnapKey = BuildGridPlugin.ToggleSnapTargetKey.Value;
+                s_lastRailKey = railEnabled ? GuideRailModule.ToggleGuideRailKey.Value : KeyCode.None;
+                s_lastRugKey = rugEnabled ? RugPlacementModule.ToggleRugModeKey.Value : KeyCode.None;
                 s_hasCachedText = true;
             }
 
