@@ -16,7 +16,7 @@ namespace ValheimBuildGrid
         public static bool IsRugModeActive = true;
         // Temporarily holds colliders disabled during our PrePlacement override so we can restore them after placement
         private static readonly List<Collider> s_disabledColliders = new List<Collider>(64);
-        private static readonly Collider[] s_overlapCollidersBuffer = new Collider[32];
+        private static Collider[] s_overlapCollidersBuffer = new Collider[32];
         private static readonly RaycastHit[] s_raycastHitsBuffer = new RaycastHit[16];
         private static readonly HitDistanceComparer s_hitDistanceComparer = new HitDistanceComparer();
         private static readonly Dictionary<int, bool> s_isRugCache = new Dictionary<int, bool>(128);
@@ -195,9 +195,14 @@ namespace ValheimBuildGrid
                 ? player.m_eye.transform.position + player.m_eye.transform.forward * 4f
                 : player.transform.position + player.transform.forward * 4f;
 
-            // Query nearby piece colliders within 6m sphere
+            // Query nearby piece colliders within 6m sphere, growing the buffer until all of them fit
             int pieceLayerMask = LayerMask.GetMask("piece", "Default");
             int count = Physics.OverlapSphereNonAlloc(aimPoint, 6f, s_overlapCollidersBuffer, pieceLayerMask);
+            while (count == s_overlapCollidersBuffer.Length)
+            {
+                s_overlapCollidersBuffer = new Collider[count * 2];
+                count = Physics.OverlapSphereNonAlloc(aimPoint, 6f, s_overlapCollidersBuffer, pieceLayerMask);
+            }
 
             for (int i = 0; i < count; i++)
             {

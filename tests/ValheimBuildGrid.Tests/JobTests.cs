@@ -266,9 +266,16 @@ namespace ValheimBuildGrid.Tests
         {
             using (TestWorld world = new TestWorld())
             {
+                for (int i = 0; i < 32; i++)
+                {
+                    world.Box("stone", "piece", new Vector3(33f, 0.1f, -3f + i * 0.2f), new Vector3(0.1f, 0.1f, 0.1f));
+                }
                 world.Piece("wood_floor", new Vector3(30f, 0.1f, 0f), new Vector3(2f, 0.2f, 2f), 0f);
                 GameObject rug = world.Piece("rug_deer", new Vector3(30f, 0.21f, 0f), new Vector3(1.5f, 0.02f, 2f), 0f);
                 Vector3 overRug = new Vector3(30.3f, 5f, 0.4f);
+
+                world.Frame(overRug);
+                TestWorld.AssertNear(new Vector3(30.3f, 0.2f, 0.4f), world.Ghost.transform.position);
 
                 world.Frame(overRug, KeyCode.G);
                 TestWorld.AssertNear(new Vector3(30f, 0.3f, 0f), world.Ghost.transform.position);
