@@ -30,6 +30,7 @@ namespace ValheimBuildGrid
         private static bool s_lastSnapToCenter = false;
         private static bool s_isVisible = false;
         private static GameObject s_currentGhost = null;
+        private static GameObject s_lastGhost = null;
 
         private static float s_texGridSize = -1f;
         private static float s_texPeriod = -1f;
@@ -236,6 +237,7 @@ namespace ValheimBuildGrid
             s_currentGhost = placementGhost;
 
             bool needsRebuild = currentHitPieceTransform != s_lastPieceTransform ||
+                               placementGhost != s_lastGhost ||
                                Mathf.Abs(gridSize - s_lastGridSize) > 0.001f ||
                                (gridCenter - s_lastGridCenter).sqrMagnitude > 0.01f ||
                                (snappedWorldPoint - s_lastSnappedPoint).sqrMagnitude > 0.0001f ||
@@ -248,6 +250,7 @@ namespace ValheimBuildGrid
             {
                 s_lastSnapToCenter = BuildGridPlugin.IsSnapToCenter;
                 s_lastPieceTransform = currentHitPieceTransform;
+                s_lastGhost = placementGhost;
                 s_lastGridSize = gridSize;
                 s_lastGridCenter = gridCenter;
                 s_lastSnappedPoint = snappedWorldPoint;
@@ -296,11 +299,17 @@ namespace ValheimBuildGrid
                 BoxCollider box = c as BoxCollider;
                 if (box != null)
                 {
-                    // Project the box center into piece space and scale its size by the collider's lossyScale
+                    // Project the box center into piece space, scale its size by the collider's lossyScale
+                    // and turn each axis of it by the collider's rotation inside the piece
                     Vector3 localCenter = pt.InverseTransformPoint(box.transform.TransformPoint(box.center));
                     Vector3 rawSize = box.size;
                     Vector3 scl = box.transform.lossyScale;
-                    Vector3 localSize = new Vector3(Mathf.Abs(rawSize.x * scl.x), Mathf.Abs(rawSize.y * scl.y), Mathf.Abs(rawSize.z * scl.z));
+                    Quaternion toPiece = Quaternion.Inverse(pt.rotation) * box.transform.rotation;
+                    Vector3 sizeX = toPiece * new Vector3(rawSize.x * scl.x, 0f, 0f);
+                    Vector3 sizeY = toPiece * new Vector3(0f, rawSize.y * scl.y, 0f);
+                    Vector3 sizeZ = toPiece * new Vector3(0f, 0f, rawSize.z * scl.z);
+                    Vector3 localSize = new Vector3(Mathf.Abs(sizeX.x) + Mathf.Abs(sizeY.x) + Mathf.Abs(sizeZ.x),
+                        Mathf.Abs(sizeX.y) + Mathf.Abs(sizeY.y) + Mathf.Abs(sizeZ.y), Mathf.Abs(sizeX.z) + Mathf.Abs(sizeY.z) + Mathf.Abs(sizeZ.z));
                     Bounds boxBounds = new Bounds(localCenter, localSize);
 
                     if (!initialized)
@@ -866,6 +875,12 @@ namespace ValheimBuildGrid
             {
                 UnityEngine.Object.Destroy(s_visualizerObject);
                 s_visualizerObject = null;
+            }
+
+            if (s_gridMesh != null)
+            {
+                UnityEngine.Object.Destroy(s_gridMesh);
+                s_gridMesh = null;
             }
 
             if (s_gridMaterial != null)

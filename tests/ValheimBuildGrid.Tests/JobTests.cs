@@ -79,6 +79,17 @@ namespace ValheimBuildGrid.Tests
                 TestWorld.AssertNear(faceTarget, world.Ghost.GetComponent<Collider>().ClosestPoint(faceTarget));
                 Assert.True(Vector3.Dot(world.Ghost.transform.position - faceTarget, faceNormal) > 0f);
 
+                GameObject deck = world.Track(new GameObject("wood_deck"));
+                deck.transform.position = new Vector3(-20f, 0.1f, 0f);
+                deck.AddComponent<Piece>().m_name = "$wood_deck";
+                GameObject board = new GameObject("collider");
+                board.layer = LayerMask.NameToLayer("piece");
+                board.transform.SetParent(deck.transform, false);
+                board.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
+                board.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 0.2f);
+                world.Frame(new Vector3(-19.3f, 5f, 0.6f));
+                TestWorld.AssertNear(new Vector3(-19f, 0.3f, 1f), world.Ghost.transform.position);
+
                 TestWorld.AddSnapPoint(world.Ghost, new Vector3(1f, -0.1f, 1f));
                 Traverse.Create(world.Player).Field("m_manualSnapPoint").SetValue(0);
                 world.Frame(s_overOrigin);
@@ -168,6 +179,15 @@ namespace ValheimBuildGrid.Tests
                 vertices = mesh.vertices;
                 float[] footprintX = mesh.GetTriangles(1).Select(index => stoneGhost.transform.InverseTransformPoint(vertices[index]).x).ToArray();
                 Assert.True(footprintX.Min() <= -1f && footprintX.Max() >= 1f, "footprint x from " + footprintX.Min() + " to " + footprintX.Max());
+
+                world.Player.SetPlacementGhost(world.Ghost);
+                world.Frame(s_overOrigin);
+                vertices = mesh.vertices;
+                footprintX = mesh.GetTriangles(1).Select(index => world.Ghost.transform.InverseTransformPoint(vertices[index]).x).ToArray();
+                Assert.True(footprintX.Max() < 1.5f, "footprint x to " + footprintX.Max());
+
+                world.Restart();
+                Assert.True(mesh == null);
             }
         }
 
